@@ -295,13 +295,13 @@ namespace BuiltInOpenWithPlugin
         {
             try
             {
-                // Each path is wrapped in quotes so that one containing spaces stays a single
+                // The file is wrapped in quotes so that a path containing spaces stays a single
                 // argument. True means only that Process.Start did not throw.
                 var processStartInfo = new ProcessStartInfo
                 {
-                    FileName = "\"" + argExecutablePath + "\"",
+                    FileName = argExecutablePath,
                     Arguments = "\"" + argFileName + "\"",
-                    WorkingDirectory = "\"" + Path.GetDirectoryName(argFileName) + "\""
+                    WorkingDirectory = Path.GetDirectoryName(argFileName)
                 };
                 Process.Start(processStartInfo);
                 return true;
@@ -408,6 +408,7 @@ namespace BuiltInOpenWithPlugin
                 }
             }
 
+            Directory.CreateDirectory(Path.GetDirectoryName(PluginSettingsFilePath));
             using (var fileStream = File.OpenWrite(PluginSettingsFilePath))
             {
                 try
