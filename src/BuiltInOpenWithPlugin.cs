@@ -2,8 +2,8 @@
  * Builds an "open with" menu from the programs that the system links to image file extensions, and
  * opens the chosen files in them. The constructor loads the per-program enabled map from an XML
  * file in local app data, builds the sorted default program list and caches every program by Id.
- * GetOpenWithActions merges in programs for extensions outside the known set and keeps only
- * enabled ones. StartOpenWithTask looks the action identifier up in that cache to launch the
+ * GetOpenWithActions merges in programs for extensions outside the known set and leaves out
+ * disabled ones. StartOpenWithTask looks the action identifier up in that cache to launch the
  * program. The settings methods show the default programs as a searchable checked list, and
  * UpdateSettings rewrites the enabled map and saves it.
  */
@@ -155,16 +155,15 @@ namespace BuiltInOpenWithPlugin
             {
                 // The merged list is sorted again by Name so that the extra programs fall into
                 // alphabetical order.
-                assocs = m_defaultAssocs.Concat(additional).OrderBy(a => a.Name);
+                assocs = m_defaultAssocs.Union(additional).OrderBy(a => a.Name);
             }
 
             var actions = new List<PluginAction>();
             foreach (var app in assocs)
             {
-                // A program with no entry in m_enabledApps is skipped, as is one set to false.
-                // Example: a program found only through an unknown extension has no entry, so it
-                // is left out of the menu.
-                if (!m_enabledApps.TryGetValue(app.Id.ToLowerInvariant(), out var enabled) || !enabled)
+                // Only a program set to false is skipped. Example: a program found only through an
+                // unknown extension has no entry, so it is shown, as in the settings list.
+                if (m_enabledApps.TryGetValue(app.Id.ToLowerInvariant(), out var enabled) && !enabled)
                 {
                     continue;
                 }
@@ -199,9 +198,10 @@ namespace BuiltInOpenWithPlugin
                 {
                     // Example: a program linked to both .jpg and .png is cached the first time it
                     // is found. The second copy is disposed, and only the cached instance is kept
-                    // and returned.
+                    // and returned, once per call, also on later calls.
                     if (string.IsNullOrEmpty(executable.Id) || m_assocCache.ContainsKey(executable.Id))
                     {
+                        if (!string.IsNullOrEmpty(executable.Id) && !executables.Contains(m_assocCache[executable.Id])) executables.Add(m_assocCache[executable.Id]);
                         // Already cached or invalid executable
                         executable.Dispose();
                         continue;
