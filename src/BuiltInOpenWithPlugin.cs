@@ -244,8 +244,7 @@ namespace BuiltInOpenWithPlugin
             {
                 var staThread = new Thread(() =>
                 {
-                    var files = argTask.Files;
-                    foreach (var file in files)
+                    foreach (var file in argTask.Files)
                     {
                         success &= app.Invoke(file);
                     }
@@ -258,15 +257,13 @@ namespace BuiltInOpenWithPlugin
             {
                 // An identifier not found in the cache is treated as an executable path, and each
                 // file starts its own process.
-                var files = argTask.Files;
-                foreach (var file in files)
+                foreach (var file in argTask.Files)
                 {
                     success &= OpenWithCustomProgram(identifier, file);
                 }
             }
 
-            var result = new PluginActionOpenWithResult(success);
-            return result;
+            return new PluginActionOpenWithResult(success);
         }
         #endregion IOpenWithPlugin
 
@@ -385,8 +382,7 @@ namespace BuiltInOpenWithPlugin
             }
             // Keys are matched case-sensitively, so entries rely on the lowercased Ids written by
             // UpdateSettings.
-            var enabledItems = enabled.ToDictionary(kv => kv.Key, kv => kv.Value);
-            return enabledItems;
+            return enabled.ToDictionary(kv => kv.Key, kv => kv.Value);
         }
 
         private void SaveItemsToSettingFile(IDictionary<string, bool> argEnabledItems)
